@@ -108,6 +108,7 @@ namespace CYDARIO.Elutator
         private IWorkflow m_currentWorkflow;
         private IEnumerable<TargetPeptideSpectrumMatch> allTargets;
         private IEnumerable<DecoyPeptideSpectrumMatch> allDecoys;
+        private bool bUseSSRCalcModel;
 
         #region Input Parameters
 
@@ -488,9 +489,8 @@ namespace CYDARIO.Elutator
                 .ToList();
 
             // A missing model file turns RT prediction off for this run only.
-            // UseSSRCalcModel.Value itself stays true, and FinalizeValidationResults reads it
-            // again.
-            bool bUseSSRCalcModel = UseSSRCalcModel.Value;
+            // UseSSRCalcModel.Value itself stays true; FinalizeValidationResults reads this flag.
+            bUseSSRCalcModel = UseSSRCalcModel.Value;
             if (bUseSSRCalcModel && !File.Exists(SSRCalcParamFile.Value))
             {
                 var lMsg = string.Format("Retention time model file <{0}> not found. Retention time model file <{0}> not found; validation by retention time disabled", SSRCalcParamFile.Value);
@@ -710,7 +710,7 @@ namespace CYDARIO.Elutator
 
             IEnumerable<FeaturesForPSM> feFSSS = featuresFirstSearch.Concat(featuresSecondSearch);
 
-            if (UseSSRCalcModel.Value)
+            if (bUseSSRCalcModel)
             {
                 OutputRTFeatures(searchNodeInfo, feFSSS);
             }
