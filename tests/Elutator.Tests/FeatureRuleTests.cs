@@ -23,8 +23,7 @@ namespace Elutator.Tests
         [Fact]
         public void FeaturesOfASpectrumWithKnownIons()
         {
-            string folder = Path.Combine(Path.GetTempPath(), "elutator-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
+            string folder = SampleRun.NewFolder();
             File.WriteAllText(Path.Combine(folder, "modifications.tsv"), "ID\tName\tDeltaMass\tPosition\tIsSubstitution\n");
             File.WriteAllText(Path.Combine(folder, "psms.tsv"),
                 "PeptideID\tSpectrumFile\tFirstScan\tDecoy\tSequence\tModifications\tCharge\tMH\tMZ\tMissedCleavages\tAmandaScore\tSearchSpace\tSearchDepth\tPrecursorIntensity\tPrecursormz\tPrecursorMass\tPrecursorCharge\tPeakIndex\tProteins\n"
