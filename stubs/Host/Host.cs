@@ -126,7 +126,6 @@ namespace HostStandIn
                 Store.Modifications.Add(new AminoAcidModificationDO
                 {
                     ID = Int(row["ID"]),
-                    Name = row["Name"],
                     DeltaMonoisotopicMass = Double(row["DeltaMass"]),
                     PositionType = (AminoAcidModificationPositionType)Enum.Parse(typeof(AminoAcidModificationPositionType), row["Position"]),
                     IsSubstitution = row["IsSubstitution"] == "1" || row["IsSubstitution"].Equals("true", StringComparison.OrdinalIgnoreCase)

@@ -220,10 +220,7 @@ namespace Thermo.Magellan.BL.Processing
         public SingleResultsArguments(string[] dataTypes, IProcessingNode sender)
         {
             DataTypes = dataTypes;
-            Sender = sender;
         }
-
-        public IProcessingNode Sender { get; private set; }
     }
 
     public static class ServerConfiguration

@@ -40,7 +40,6 @@ namespace Thermo.Magellan.Proteomics
     public class AminoAcidModificationDO
     {
         public int ID { get; set; }
-        public string Name { get; set; }
         public double DeltaMonoisotopicMass { get; set; }
         public AminoAcidModificationPositionType PositionType { get; set; }
         public bool IsSubstitution { get; set; }
