@@ -595,13 +595,19 @@ namespace CYDARIO.Elutator
                     }
 
                     var tasksArray = tasks.ToArray();
-                    // WaitAll throws an AggregateException if any task faulted, so the IsCompleted
-                    // branch below only ever sees finished tasks.
-                    Task.WaitAll(tasksArray);
+                    // WaitAll throws an AggregateException if any task faulted. A failed spectrum
+                    // only loses its own features: the loop below logs each failed task.
+                    try
+                    {
+                        Task.WaitAll(tasksArray);
+                    }
+                    catch (AggregateException)
+                    {
+                    }
 
                     for (int i = 0; i < tasksArray.Length; ++i)
                     {                        
-                        if (tasksArray[i].IsCompleted)
+                        if (tasksArray[i].Status == TaskStatus.RanToCompletion)
                         {
                             // Result[0] holds first-search features. The optional Result[1] holds
                             // second-search features for the same spectrum.

@@ -21,10 +21,14 @@ namespace Elutator.Tests
         [Fact]
         public void ValidatesPsmsWithDefaultParameters()
         {
-            string folder = SampleRun.CopyOfSampleData();
+            // A selenocysteine (U), a residue without a mass here, fails the feature extraction of
+            // spectrum 2 of A.mgf; its PSMs are left out, the others are validated.
+            string folder = SampleRun.CopyOfSampleData(lines => lines.Select(l => l.StartsWith("2\t") ? l.Replace("PILWLNPK", "PIUWLNPK") : l));
             var source = SampleRun.SourcePsms(folder);
             string log;
             Host host = SampleRun.Run(folder, out log);
+            Assert.Contains("first search with 118 target and 20 decoy matches for file A.mgf", log);
+            Assert.All(host.Psms.Where(p => p.SpectrumFileName == "A.mgf" && p.FirstScan == 2), p => Assert.Equal(MatchConfidence.None, p.MatchConfidence));
 
             var firstSearch = host.Psms.Where(p => source[p.PeptideID]["SearchDepth"] == "1").ToList();
             Assert.DoesNotContain(host.Psms, p => p is DecoyPeptideSpectrumMatch && p.MatchConfidence == MatchConfidence.High);
