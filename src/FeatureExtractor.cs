@@ -698,8 +698,9 @@ namespace CYDARIO.Elutator
 
             double minimumMass = ms2CentroidCollection.Min(p => p.Position);
             double maximumMass = ms2CentroidCollection.Max(p => p.Position);
-            // The peaks are cut into 100-wide windows starting at the lowest position.
-            for (double massRegions = minimumMass + 100; massRegions < maximumMass; massRegions += 100)
+            // The peaks are cut into 100-wide windows starting at the lowest position, up to the
+            // window that holds the highest position.
+            for (double massRegions = minimumMass + 100; minimumMass <= maximumMass; massRegions += 100)
             {
                 List<MassCentroid> oneHundredPeaks = new List<MassCentroid>();
 
@@ -1114,9 +1115,9 @@ namespace CYDARIO.Elutator
                 // calls this separately.
                 while (!foundPos && j < ions.Count)
                 {
-                    // The m/z is converted for chargeState from a value that assumes one proton.
-                    // With charge 1 it is unchanged.
-                    double calculatedMZ = (ions[j] + (ProtonMass * ((chargeState * 1.0) - 1))) / ((double)chargeState);
+                    // The ion lists already hold the m/z for chargeState: doubly charged lists
+                    // come converted from CalculateDoublyChargedIons.
+                    double calculatedMZ = ions[j];
                     if (IsWithinMassTolerance(calculatedMZ, centroid.Position, ms2Tolerance))
                     {
                         string seq = "";
