@@ -273,7 +273,7 @@ namespace CYDARIO.Elutator
             this.SendAndLogMessage(logMessage, true);
 
             ValidateIdentifiedPeptides(sender);
-            this.FireProcessingFinishedEvent(new SingleResultsArguments(new[] { "http://thermo.magellan.com/owl/DataTypes/Psms" }, sender));
+            this.FireProcessingFinishedEvent(new SingleResultsArguments(new[] { "http://thermo.magellan.com/owl/DataTypes/Psms" }, this));
         }
 
 

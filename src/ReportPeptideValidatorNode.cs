@@ -69,7 +69,7 @@ namespace CYDARIO.Elutator
             FireProcessingFinishedEvent(
                 new SingleResultsArguments(
                     new[] { "http://thermo.magellan.com/owl/DataTypes/PeptideGroups" },
-                    sender));
+                    this));
 
         }
 
@@ -108,9 +108,10 @@ namespace CYDARIO.Elutator
 
             var noOfPeptides = EntityDataService.GetEntityItemCount<TPeptide>(EntityDataFilterSet.CreateEmptyFilterSet());
             // With no groups of this type there is nothing to write, so the batch, transfer and
-            // column-order steps are all bypassed.
+            // column-order steps are all bypassed and the scratch table is removed at once.
             if (noOfPeptides == 0)
             {
+                EntityDataStorageHelperService.RemoveScratchTable(scratchTableName);
                 return;
             }
 
@@ -180,7 +181,7 @@ namespace CYDARIO.Elutator
 
             // Order by Property Group ID (which corresponds to the result item id)
             var peptidePropertyAccessors =
-                EntityDataService.GetProperties<TPeptide>("ResultItemDataPurpose/PeptideConfidence")
+                EntityDataService.GetProperties<TPeptide>("ResultItemDataPurpose/PeptideGroupConfidence")
                     .OrderBy(p => p.PropertyGroup.ID).ToList();
 
             // remove confidence from grid. Will be added as first parameter later
