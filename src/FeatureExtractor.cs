@@ -1105,7 +1105,6 @@ namespace CYDARIO.Elutator
         private List<MassCentroid> MatchPeaks(List<MassCentroid> spec, List<double> ions, MassTolerance ms2Tolerance, SortedSet<Int32> positions, MatchInfo info, char fragment, string pepSeq, int chargeState, int isotopeInfo)
         {
             List<MassCentroid> matchingPeaks = new List<MassCentroid>();
-            double ProtonMass = ChemicalUtils.Chemicals["p"].MonoMass;
             foreach (MassCentroid centroid in spec)
             {
                 int j = 0;
