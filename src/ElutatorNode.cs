@@ -313,7 +313,7 @@ namespace CYDARIO.Elutator
             // The decoy/target ratio must reach the high-confidence threshold, or no FDR cut at
             // that level could be estimated. With 0.01 and 500 targets, at least 5 decoys are
             // required. The target count is nonzero here because the checks above passed.
-            if ((double)featuresFirstSearch.Sum(ft => -1 == ft.TargetDecoy ? 1 : 0) / (double)featuresFirstSearch.Sum(ft => 1 == ft.TargetDecoy ? 1 : 0)
+            if ((double)featuresFirstSearch.Sum(ft => -1 == ft.TargetDecoy ? 1 : 0) / featuresFirstSearch.Sum(ft => 1 == ft.TargetDecoy ? 1 : 0)
                 < HighConfThreshold.Value)
             {
                 SendAndLogMessage("Too few decoy matches found, validation is not possible", true);
@@ -350,7 +350,7 @@ namespace CYDARIO.Elutator
                     getPercolatorScoreSecondSearch = false;
                 }
                 if (getPercolatorScoreSecondSearch &&
-                    (double)featuresSecondSearch.Sum(ft => -1 == ft.TargetDecoy ? 1 : 0) / (double)featuresSecondSearch.Sum(ft => 1 == ft.TargetDecoy ? 1 : 0)
+                    (double)featuresSecondSearch.Sum(ft => -1 == ft.TargetDecoy ? 1 : 0) / featuresSecondSearch.Sum(ft => 1 == ft.TargetDecoy ? 1 : 0)
                                < HighConfThreshold.Value)
                 {
                     SendAndLogMessage("Too few decoy matches found, validation for the second search disabled", true);

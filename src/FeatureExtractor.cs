@@ -69,15 +69,15 @@ namespace CYDARIO.Elutator
                 {
                     // The casts assume the values were stored with exactly these boxed types. An
                     // Int32 stored as another numeric type fails the unboxing cast.
-                    Int32 SearchSpace = (Int32)((Thermo.Magellan.EntityDataFramework.DynamicEntity)(psm.Psm)).AdditionalValues.GetValue("SearchSpace");
+                    Int32 SearchSpace = (Int32)psm.Psm.AdditionalValues.GetValue("SearchSpace");
                     Int32 pepID = psm.Psm.PeptideID;
                     this.allSearchSpaces.Add(pepID, SearchSpace);
-                    Int32 SearchDepth = (Int32)((Thermo.Magellan.EntityDataFramework.DynamicEntity)(psm.Psm)).AdditionalValues.GetValue("SearchDepth");
-                    Double PrecursorIntensity = (Double)((Thermo.Magellan.EntityDataFramework.DynamicEntity)(psm.Psm)).AdditionalValues.GetValue("PrecursorIntensity");
-                    Double Precursormz = (Double)((Thermo.Magellan.EntityDataFramework.DynamicEntity)(psm.Psm)).AdditionalValues.GetValue("Precursormz");
-                    Double PrecursorMass = (Double)((Thermo.Magellan.EntityDataFramework.DynamicEntity)(psm.Psm)).AdditionalValues.GetValue("PrecursorMass");
-                    Int32 PrecursorCharge = (Int32)((Thermo.Magellan.EntityDataFramework.DynamicEntity)(psm.Psm)).AdditionalValues.GetValue("PrecursorCharge");
-                    Int32 PrecursorPeakIndex = (Int32)((Thermo.Magellan.EntityDataFramework.DynamicEntity)(psm.Psm)).AdditionalValues.GetValue("PeakIndex");
+                    Int32 SearchDepth = (Int32)psm.Psm.AdditionalValues.GetValue("SearchDepth");
+                    Double PrecursorIntensity = (Double)psm.Psm.AdditionalValues.GetValue("PrecursorIntensity");
+                    Double Precursormz = (Double)psm.Psm.AdditionalValues.GetValue("Precursormz");
+                    Double PrecursorMass = (Double)psm.Psm.AdditionalValues.GetValue("PrecursorMass");
+                    Int32 PrecursorCharge = (Int32)psm.Psm.AdditionalValues.GetValue("PrecursorCharge");
+                    Int32 PrecursorPeakIndex = (Int32)psm.Psm.AdditionalValues.GetValue("PeakIndex");
                     this.allPrecursorSecondSearches.Add(pepID, SearchDepth);
                     this.allPrecursorIntensities.Add(pepID, PrecursorIntensity);
                     this.allPrecursorMZs.Add(pepID, Precursormz);
@@ -90,15 +90,15 @@ namespace CYDARIO.Elutator
                 {
                     foreach (PsmData psm in td.Item3)
                     {
-                        Int32 SearchSpace = (Int32)((Thermo.Magellan.EntityDataFramework.DynamicEntity)(psm.Psm)).AdditionalValues.GetValue("SearchSpace");
+                        Int32 SearchSpace = (Int32)psm.Psm.AdditionalValues.GetValue("SearchSpace");
                         Int32 pepID = psm.Psm.PeptideID;
                         this.allSearchSpaces.Add(pepID, SearchSpace);
-                        Int32 SearchDepth = (Int32)((Thermo.Magellan.EntityDataFramework.DynamicEntity)(psm.Psm)).AdditionalValues.GetValue("SearchDepth");
-                        Double PrecursorIntensity = (Double)((Thermo.Magellan.EntityDataFramework.DynamicEntity)(psm.Psm)).AdditionalValues.GetValue("PrecursorIntensity");
-                        Double Precursormz = (Double)((Thermo.Magellan.EntityDataFramework.DynamicEntity)(psm.Psm)).AdditionalValues.GetValue("Precursormz");
-                        Double PrecursorMass = (Double)((Thermo.Magellan.EntityDataFramework.DynamicEntity)(psm.Psm)).AdditionalValues.GetValue("PrecursorMass");
-                        Int32 PrecursorCharge = (Int32)((Thermo.Magellan.EntityDataFramework.DynamicEntity)(psm.Psm)).AdditionalValues.GetValue("PrecursorCharge");
-                        Int32 PrecursorPeakIndex = (Int32)((Thermo.Magellan.EntityDataFramework.DynamicEntity)(psm.Psm)).AdditionalValues.GetValue("PeakIndex");
+                        Int32 SearchDepth = (Int32)psm.Psm.AdditionalValues.GetValue("SearchDepth");
+                        Double PrecursorIntensity = (Double)psm.Psm.AdditionalValues.GetValue("PrecursorIntensity");
+                        Double Precursormz = (Double)psm.Psm.AdditionalValues.GetValue("Precursormz");
+                        Double PrecursorMass = (Double)psm.Psm.AdditionalValues.GetValue("PrecursorMass");
+                        Int32 PrecursorCharge = (Int32)psm.Psm.AdditionalValues.GetValue("PrecursorCharge");
+                        Int32 PrecursorPeakIndex = (Int32)psm.Psm.AdditionalValues.GetValue("PeakIndex");
                         this.allPrecursorSecondSearches.Add(pepID, SearchDepth);
                         this.allPrecursorIntensities.Add(pepID, PrecursorIntensity);
                         this.allPrecursorMZs.Add(pepID, Precursormz);
@@ -506,7 +506,7 @@ namespace CYDARIO.Elutator
             // A spectrum with zero total intensity gives negative infinity.
             featuresForPSM.LogTotalIntensity = Math.Log(totalIntensity);
             featuresForPSM.intensityPickedPeaks = intensityPickedPeaks;
-            featuresForPSM.AmandaScore = (Double)((Thermo.Magellan.EntityDataFramework.DynamicEntity)(peptide.Psm)).AdditionalValues.GetValue("AmandaScore");
+            featuresForPSM.AmandaScore = (Double)peptide.Psm.AdditionalValues.GetValue("AmandaScore");
 
             Double isolationInterference = -1;
             // -1 marks interference as unavailable, both when the spectrum reports none and when
@@ -634,7 +634,7 @@ namespace CYDARIO.Elutator
             peptideMass = ChemicalUtils.CalculatePeptideMass(peptide.GetSubstituedSequence());
             // The precursor m/z is (M + z·proton) / z. For M = 1000 and z = 2 this is about
             // 501.007.
-            double mass = (peptideMass + (AssumedProtonMass * (double)peptideCharge)) / ((double)(1 * peptideCharge));
+            double mass = (peptideMass + AssumedProtonMass * peptideCharge) / peptideCharge;
             // Isotopes 0, 1 and 2 are each looked up separately, and any subset may match.
             MassCentroid pp = MatchSinglePeak(spec.PeakCentroids, mass, precursorIsotopes, ms2Tolerance, 0); //Monoisotopic
             if (pp != null)
@@ -737,7 +737,7 @@ namespace CYDARIO.Elutator
         {
             // The spacing between isotopes shrinks with charge. The n-th isotope lies
             // n·mass("i")/charge above the monoisotopic m/z.
-            double isotopeMass = ChemicalUtils.Chemicals["i"].MonoMass / ((double)charge * 1.0) * (double)isotopeNumber;
+            double isotopeMass = ChemicalUtils.Chemicals["i"].MonoMass / charge * isotopeNumber;
             return mass + isotopeMass;
         }
 
@@ -857,9 +857,9 @@ namespace CYDARIO.Elutator
 
             // For a sequence of one residue the ion lists are empty and the coverage values become
             // NaN, from 0/0.
-            featuresForPSM.FragmentCoverageABY = (double)(Amatching1.Count + matching1.Count + cmatching1.Count) / (double)(a_ions.Count + b_ions.Count + y_ions.Count);
-            featuresForPSM.FragmentCoverageY = (double)cmatching1.Count / (double)y_ions.Count;
-            featuresForPSM.FragmentCoverageCXZ = (double)(t.Count + cmatching.Count + cmatching2.Count) / (double)(c_ions.Count + x_ions.Count + z_ions.Count);
+            featuresForPSM.FragmentCoverageABY = (double)(Amatching1.Count + matching1.Count + cmatching1.Count) / (a_ions.Count + b_ions.Count + y_ions.Count);
+            featuresForPSM.FragmentCoverageY = (double)cmatching1.Count / y_ions.Count;
+            featuresForPSM.FragmentCoverageCXZ = (double)(t.Count + cmatching.Count + cmatching2.Count) / (c_ions.Count + x_ions.Count + z_ions.Count);
             // The ion lists start after the first residue, so sequence length is passed separately
             // to map the positions.
             featuresForPSM.SeriesABY = GetCombinedSeriesLength(new List<SortedSet<int>>() { ntermPositions, ntermPositions2 }, new List<SortedSet<int>>() { ctermPositions3 }, peptide.GetSubstituedSequence().Length);
@@ -868,7 +868,7 @@ namespace CYDARIO.Elutator
             featuresForPSM.SeriesMaxUnconfirmed = this.GetMaxUnconfirmedSeriesLength(ann, ctermPositions3, peptide.GetSubstituedSequence().Length);
             featuresForPSM.SeriesMaxWeak = this.GetMaxWeakSeriesLength(ann, ctermPositions3, peptide.GetSubstituedSequence().Length);
             // This is the fraction of a-ion positions that have no b ion at the same position.
-            featuresForPSM.FractionAnoB_nrA = (double)this.GetAnoB(ntermPositions, ntermPositions2) / (double)a_ions.Count;
+            featuresForPSM.FractionAnoB_nrA = (double)this.GetAnoB(ntermPositions, ntermPositions2) / a_ions.Count;
             // The binomial score uses the b and y matches out of all b and y ions, with a 0.1
             // chance per ion.
             featuresForPSM.Binomscore = CalculateBinomScore(matching1.Count + cmatching1.Count, b_ions.Count + y_ions.Count, 0.1);
@@ -903,7 +903,7 @@ namespace CYDARIO.Elutator
             double s = 0;
             for (int i = n; i <= N; i++)
             {
-                s += CalculateCoefficient(i, N) * Math.Pow(p, (double)i) * Math.Pow(1.0 - p, (double)(N - i));
+                s += CalculateCoefficient(i, N) * Math.Pow(p, i) * Math.Pow(1.0 - p, N - i);
             }
 
             return s;
@@ -929,7 +929,7 @@ namespace CYDARIO.Elutator
             double ret = 1;
             for (int i = 0; i < k; i++)
             {
-                ret = ret * ((double)(N - i)) / ((double)(i + 1));
+                ret = ret * (N - i) / (i + 1);
             }
             return ret;
         }
@@ -947,7 +947,7 @@ namespace CYDARIO.Elutator
             // N-terminal position 3 and C-terminal 2, it is 10 - (3 + 2 + 2) = 3, giving 0.3.
             // Overlapping coverage gives 0.
             int longestSeriesLength = (seqLength - (maxPositionNterminal + maxPositionCterminal + 2));
-            return (double)longestSeriesLength / (double)seqLength;
+            return (double)longestSeriesLength / seqLength;
         }
 
         private int GetSeriesLength(SortedSet<Int32> positions)
@@ -1023,7 +1023,7 @@ namespace CYDARIO.Elutator
                 return 0;
 
             int longestSeriesLength = (seqLength - (maxPositionNterminal + maxPositionCterminal + 2));
-            return (double)longestSeriesLength / (double)seqLength;
+            return (double)longestSeriesLength / seqLength;
         }
 
         private double CalculatePPMDiff(double measuredMass, double peptideMass)

@@ -233,7 +233,7 @@ namespace CYDARIO.Elutator
                 }
                 // The target count is floored at 1 so leading decoys give a finite FDR. Example: 3
                 // decoys over 150 targets gives 0.02, and 2 decoys before any target gives 2.0.
-                psmsRank1[ i ].runtimeFDR = (double)numDecoyCur / (double)Math.Max( numTargetCur, 1 );
+                psmsRank1[ i ].runtimeFDR = (double)numDecoyCur / Math.Max( numTargetCur, 1 );
                 // The score behind this FDR is kept per PSM because IntermidiateFDR2CombiScore
                 // later interpolates along it.
                 psmsRank1[ i ].runtimeFDRbaseScore = sorter.GetScore( psmsRank1[ i ] ); // Save as IntermidiateFDR2CombiScore
@@ -348,7 +348,7 @@ namespace CYDARIO.Elutator
                 // Both counts are floored at 1, so a chunk with no decoys caps the value rather
                 // than diverging. Example: 2 decoys and 199 targets give 2/199, about 0.01005, so
                 // localLogFDR is about 19.98. A decoy-free chunk of 201 targets gives about 23.03.
-                double localFDR = (double)Math.Max( nPeptidesDecoy, 1 ) / (double)Math.Max( nPeptidesTarget, 1 );
+                double localFDR = (double)Math.Max( nPeptidesDecoy, 1 ) / Math.Max( nPeptidesTarget, 1 );
                 item.localLogFDR = -10 * Math.Log10( localFDR );
                 fdrSeries.Add( item );
                 if( item.AmandaScore < amandaScore0 - 60 )
@@ -375,7 +375,7 @@ namespace CYDARIO.Elutator
                 }
                 CalibAmandaFDRItem item = new CalibAmandaFDRItem();
                 item.AmandaScore = amandaScoreSum / chunkSize;
-                double localFDR = (double)Math.Max( nPeptidesDecoy, 1 ) / (double)Math.Max( nPeptidesTarget, 1 );
+                double localFDR = (double)Math.Max( nPeptidesDecoy, 1 ) / Math.Max( nPeptidesTarget, 1 );
                 item.localLogFDR = -10 * Math.Log10( localFDR );
                 fdrSeries.Add( item );
                 if( item.AmandaScore > amandaScore0 + 20 )
