@@ -424,8 +424,7 @@ namespace CYDARIO.Elutator
             // result store.
             if (!(EntityDataService.CreateEntityItemReader().ReadAll<TargetPeptideSpectrumMatch>(null).Where(x => x.AdditionalValues.GetValue("SearchSpace") != null).Any()))
             {
-                string msg = string.Format("MS Amanda node is required to use Elutator. Validation canceled");
-                SendAndLogMessage(msg, true);
+                SendAndLogMessage("MS Amanda node is required to use Elutator. Validation canceled", true);
                 return;
             }            
 

@@ -40,7 +40,7 @@ namespace CYDARIO.Elutator
             }
             private Vector<double> coef = null;
             private double sigma = 0;
-            private void Train( MathNet.Numerics.LinearAlgebra.Double.DenseMatrix inX, MathNet.Numerics.LinearAlgebra.Double.DenseVector inY )
+            private void Train( DenseMatrix inX, DenseVector inY )
             {
                 Matrix<double> X = inX;
                 Matrix<double> XTmul = inX.TransposeThisAndMultiply(inX);
@@ -58,9 +58,9 @@ namespace CYDARIO.Elutator
                 }
                 sigma = Math.Sqrt(SSE / (Y.Count - X.ColumnCount));
             }
-            private MathNet.Numerics.LinearAlgebra.Double.DenseMatrix ConstructInX( double[] x )
+            private DenseMatrix ConstructInX( double[] x )
             {
-                MathNet.Numerics.LinearAlgebra.Double.DenseMatrix inX = new MathNet.Numerics.LinearAlgebra.Double.DenseMatrix( x.Length, 2 );
+                DenseMatrix inX = new DenseMatrix( x.Length, 2 );
                 for( int i = 0; i < x.Length; i++ )
                 {
                     inX[i, 0] = 1;
@@ -68,9 +68,9 @@ namespace CYDARIO.Elutator
                 }
                 return inX;
             }
-            private MathNet.Numerics.LinearAlgebra.Double.DenseMatrix ConstructInX( double[] x1, double[] x2)
+            private DenseMatrix ConstructInX( double[] x1, double[] x2)
             {
-                MathNet.Numerics.LinearAlgebra.Double.DenseMatrix inX = new MathNet.Numerics.LinearAlgebra.Double.DenseMatrix( x1.Length, 3 );
+                DenseMatrix inX = new DenseMatrix( x1.Length, 3 );
                 for( int i = 0; i < x1.Length; i++ )
                 {
                     inX[i, 0] = 1;
@@ -87,8 +87,8 @@ namespace CYDARIO.Elutator
                     return;
                 if( x.Length < 2 )
                     return;
-                MathNet.Numerics.LinearAlgebra.Double.DenseMatrix inX = ConstructInX( x );
-                MathNet.Numerics.LinearAlgebra.Double.DenseVector inY = new MathNet.Numerics.LinearAlgebra.Double.DenseVector( y );
+                DenseMatrix inX = ConstructInX( x );
+                DenseVector inY = new DenseVector( y );
                 Train( inX, inY );
             }
             public double[] Predict1( double[] x )
@@ -110,7 +110,7 @@ namespace CYDARIO.Elutator
                     throw new Exception( "LinearRegress.Predict1" );
                 if( 2!=coef.Count )
                     throw new Exception( "LinearRegress.Predict1" );
-                Vector<double> x2 = new MathNet.Numerics.LinearAlgebra.Double.DenseVector( new double[] 
+                Vector<double> x2 = new DenseVector( new double[] 
                 { 1, x } );
                 return x2.DotProduct( coef );
             }
@@ -122,8 +122,8 @@ namespace CYDARIO.Elutator
                     return;
                 if( x1.Length < 3 )
                     return;
-                MathNet.Numerics.LinearAlgebra.Double.DenseMatrix inX = ConstructInX( x1, x2 );
-                MathNet.Numerics.LinearAlgebra.Double.DenseVector inY = new MathNet.Numerics.LinearAlgebra.Double.DenseVector( y );
+                DenseMatrix inX = ConstructInX( x1, x2 );
+                DenseVector inY = new DenseVector( y );
                 Train( inX, inY );
             }
             public double[] Predict2( double[] x1, double[] x2 )
@@ -145,7 +145,7 @@ namespace CYDARIO.Elutator
                     throw new Exception( "LinearRegress.Predict2" );
                 if( 3!=coef.Count )
                     throw new Exception( "LinearRegress.Predict2" );
-                Vector<double> x = new MathNet.Numerics.LinearAlgebra.Double.DenseVector( new double[] 
+                Vector<double> x = new DenseVector( new double[] 
                 { 1, x1, x2 } );
                 return x.DotProduct( coef );
             }
@@ -1111,49 +1111,49 @@ namespace CYDARIO.Elutator
 
                 if( true )
                 {
-                    sb.AppendLine( string.Format( "  High confident peptides statistics:" ) );
+                    sb.AppendLine( "  High confident peptides statistics:" );
 
-                    sb.AppendLine( string.Format( "    Linear gradient retention time period:" ) );
-                    sb.AppendLine( string.Format( "      First Search:" ) );
+                    sb.AppendLine( "    Linear gradient retention time period:" );
+                    sb.AppendLine( "      First Search:" );
                     sb.AppendLine( string.Format( "        MSAmanda:            {0}", MSAmanda.peptides.FirstSearch.numPeptidesRTPart ) );
 
                     sb.AppendLine( string.Format( "        Elutator with RT:    {0}", ElutatorWithRT.peptides.FirstSearch.numPeptidesRTPart ) );
 
                     sb.AppendLine( string.Format( "        Elutator without RT: {0}", ElutatorNoRT.peptides.FirstSearch.numPeptidesRTPart ) );
 
-                    sb.AppendLine( string.Format( "      Second Search:" ) );
+                    sb.AppendLine( "      Second Search:" );
                     sb.AppendLine( string.Format( "        MSAmanda:            {0}", MSAmanda.peptides.SecondSearch.numPeptidesRTPart ) );
                     sb.AppendLine( string.Format( "        Elutator with RT:    {0}", ElutatorWithRT.peptides.SecondSearch.numPeptidesRTPart ) );
                     sb.AppendLine( string.Format( "        Elutator without RT: {0}", ElutatorNoRT.peptides.SecondSearch.numPeptidesRTPart ) );
 
-                    sb.AppendLine( string.Format( "      Combined set:" ) );
+                    sb.AppendLine( "      Combined set:" );
                     sb.AppendLine( string.Format( "        MSAmanda:            {0}", MSAmanda.peptides.numPeptidesCombiRTPart ) );
                     sb.AppendLine( string.Format( "        Elutator with RT:    {0}", ElutatorWithRT.peptides.numPeptidesCombiRTPart ) );
                     sb.AppendLine( string.Format( "        Elutator without RT: {0}", ElutatorNoRT.peptides.numPeptidesCombiRTPart ) );
 
-                    sb.AppendLine( string.Format( "      Unique from Second Search:" ) );
+                    sb.AppendLine( "      Unique from Second Search:" );
                     sb.AppendLine( string.Format( "        MSAmanda:            {0}", MSAmanda.peptides.numPeptidesCombiRTPart - MSAmanda.peptides.FirstSearch.numPeptidesRTPart ) );
                     sb.AppendLine( string.Format( "        Elutator with RT:    {0}", ElutatorWithRT.peptides.numPeptidesCombiRTPart - ElutatorWithRT.peptides.FirstSearch.numPeptidesRTPart ) );
                     sb.AppendLine( string.Format( "        Elutator without RT: {0}", ElutatorNoRT.peptides.numPeptidesCombiRTPart - ElutatorNoRT.peptides.FirstSearch.numPeptidesRTPart ) );
 
-                    sb.AppendLine( string.Format( "    All data, RT used when possible:" ) );
-                    sb.AppendLine( string.Format( "      First Search:" ) );
+                    sb.AppendLine( "    All data, RT used when possible:" );
+                    sb.AppendLine( "      First Search:" );
                     sb.AppendLine( string.Format( "        MSAmanda:            {0}", MSAmanda.peptides.FirstSearch.numPeptidesAll ) );
 
                     sb.AppendLine( string.Format( "        Elutator with RT:    {0}", ElutatorWithRT.peptides.FirstSearch.numPeptidesAll ) );
                     sb.AppendLine( string.Format( "        Elutator without RT: {0}", ElutatorNoRT.peptides.FirstSearch.numPeptidesAll ) );
 
-                    sb.AppendLine( string.Format( "      Second Search:" ) );
+                    sb.AppendLine( "      Second Search:" );
                     sb.AppendLine( string.Format( "        MSAmanda:            {0}", MSAmanda.peptides.SecondSearch.numPeptidesAll ) );
                     sb.AppendLine( string.Format( "        Elutator with RT:    {0}", ElutatorWithRT.peptides.SecondSearch.numPeptidesAll ) );
                     sb.AppendLine( string.Format( "        Elutator without RT: {0}", ElutatorNoRT.peptides.SecondSearch.numPeptidesAll ) );
 
-                    sb.AppendLine( string.Format( "      Combined set:" ) );
+                    sb.AppendLine( "      Combined set:" );
                     sb.AppendLine( string.Format( "        MSAmanda:            {0}", MSAmanda.peptides.numPeptidesCombiAll ) );
                     sb.AppendLine( string.Format( "        Elutator with RT:    {0}", ElutatorWithRT.peptides.numPeptidesCombiAll ) );
                     sb.AppendLine( string.Format( "        Elutator without RT: {0}", ElutatorNoRT.peptides.numPeptidesCombiAll ) );
 
-                    sb.AppendLine( string.Format( "      Unique from Second Search:" ) );
+                    sb.AppendLine( "      Unique from Second Search:" );
                     sb.AppendLine( string.Format( "        MSAmanda:            {0}", MSAmanda.peptides.numPeptidesCombiAll - MSAmanda.peptides.FirstSearch.numPeptidesAll ) );
                     sb.AppendLine( string.Format( "        Elutator with RT:    {0}", ElutatorWithRT.peptides.numPeptidesCombiAll - ElutatorWithRT.peptides.FirstSearch.numPeptidesAll ) );
                     sb.AppendLine( string.Format( "        Elutator without RT: {0}", ElutatorNoRT.peptides.numPeptidesCombiAll - ElutatorNoRT.peptides.FirstSearch.numPeptidesAll ) );
@@ -1175,7 +1175,7 @@ namespace CYDARIO.Elutator
                 sb.AppendLine();
                 if( true )
                 {
-                    sb.AppendLine( string.Format( "  High confident peptides statistics:" ) );
+                    sb.AppendLine( "  High confident peptides statistics:" );
 
                     sb.AppendLine( string.Format( "        MSAmanda:    {0}", MSAmanda.peptides.FirstSearch.numPeptidesAll ) );
                     sb.AppendLine( string.Format( "        Elutator:    {0}", ElutatorNoRT.peptides.FirstSearch.numPeptidesAll ) );
@@ -1566,12 +1566,12 @@ namespace CYDARIO.Elutator
             }
             // The Percolator scores must be read back before confidence levels are computed from
             // them.
-            System.Threading.Tasks.Task.WaitAll( tasks.Where( t => t != null ).ToArray() );
+            Task.WaitAll( tasks.Where( t => t != null ).ToArray() );
             ValidationResult results = new ValidationResult();
             results.epercolatorFirstSearchAll = tasks[ 0 ] != null ? tasks[ 0 ].Result : "";
             results.epercolatorFirstSearchRT = tasks[ 1 ] != null ? tasks[ 1 ].Result : "";
             results.epercolatorSecondSearchAll = tasks[ 2 ] != null ? tasks[ 2 ].Result : "";
-            results.epercolatorSecondSearchRT = tasks[ 3 ] != null ? tasks[ 3 ].Result : ""; ;
+            results.epercolatorSecondSearchRT = tasks[ 3 ] != null ? tasks[ 3 ].Result : "";
 
             foreach( Task<string> t in tasks )
                 if( t != null )
@@ -1644,12 +1644,12 @@ namespace CYDARIO.Elutator
                 tasks[ 3 ] = Task<string>.Factory.StartNew(() => RunPercolatorCombined( pCombi.featuresSecondSearch_RT, true,
                         pCombi.validationDir, pCombi.fnameSecondSearchWithRT, "tagsecondWithRt.txt", "revsecondWithRt.txt" ) );
             }
-            System.Threading.Tasks.Task.WaitAll( tasks.Where( t => t != null ).ToArray() );
+            Task.WaitAll( tasks.Where( t => t != null ).ToArray() );
             ValidationResult results = new ValidationResult();
             results.epercolatorFirstSearchAll = tasks[ 0 ] != null ? tasks[ 0 ].Result : "";
             results.epercolatorFirstSearchRT = tasks[ 1 ] != null ? tasks[ 1 ].Result : "";
             results.epercolatorSecondSearchAll = tasks[ 2 ] != null ? tasks[ 2 ].Result : "";
-            results.epercolatorSecondSearchRT = tasks[ 3 ] != null ? tasks[ 3 ].Result : ""; ;
+            results.epercolatorSecondSearchRT = tasks[ 3 ] != null ? tasks[ 3 ].Result : "";
             foreach( Task<string> t in tasks )
                 if( t != null )
                     t.Dispose();
