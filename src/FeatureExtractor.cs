@@ -236,7 +236,7 @@ namespace CYDARIO.Elutator
             }
         }
 
-        private static bool CanDestingushPeptides(MatchInfo inf1, MatchInfo inf2)
+        private static bool CanDistinguishPeptides(MatchInfo inf1, MatchInfo inf2)
         {
             if (inf1.Features.Modifications != inf2.Features.Modifications)
             {
@@ -564,34 +564,30 @@ namespace CYDARIO.Elutator
             featuresForPSM.FragmentsDeltaMassSD_DA = deltaMasses_Da.Count() > 1 ? MatchInfo.CalcDeltaMassSD(deltaMasses_Da) : double.NaN;
             featuresForPSM.FragmentsDeltaMassSD_PPM = deltaMasses_PPM.Count() > 1 ? MatchInfo.CalcDeltaMassSD(deltaMasses_PPM) : double.NaN;
             double I1 = 0;
-            Isotope I1idx = null;
-            int I1iCharge = 1;
+            Isotope I1peak = null;
             double I2 = 0;
-            Isotope I2idx = null;
-            int I2iCharge = 1;
+            Isotope I2peak = null;
             // This keeps the two most intense monoisotopic y-fragment peaks of more than two
             // residues. A new maximum pushes the previous maximum down to second place.
-            foreach (FragmentPSM psm in info.fragments)
+            foreach (FragmentPSM fragment in info.fragments)
             {
-                if (psm.Type == 'Y' && psm.Sequence.Length > 2)
+                if (fragment.Type == 'Y' && fragment.Sequence.Length > 2)
                 {
-                    foreach (Isotope iphilist in psm.Iso)
+                    foreach (Isotope isotope in fragment.Iso)
                     {
-                        if (iphilist.IsotopicValue == 0)
+                        if (isotope.IsotopicValue == 0)
                         {
-                            if (iphilist.Intensity > I1)
+                            if (isotope.Intensity > I1)
                             {
                                 I2 = I1;
-                                I2idx = I1idx;
-                                I1 = iphilist.Intensity;
-                                I1idx = iphilist;
-                                I1iCharge = psm.ChargeState;
+                                I2peak = I1peak;
+                                I1 = isotope.Intensity;
+                                I1peak = isotope;
                             }
-                            else if (iphilist.Intensity > I2)
+                            else if (isotope.Intensity > I2)
                             {
-                                I2 = iphilist.Intensity;
-                                I2idx = iphilist;
-                                I2iCharge = psm.ChargeState;
+                                I2 = isotope.Intensity;
+                                I2peak = isotope;
                             }
                         }
                     }
@@ -606,18 +602,18 @@ namespace CYDARIO.Elutator
             featuresForPSM.FragmentsDeltaMassI2mz_DA = double.NaN;
 
 
-            if (I1idx != null)
+            if (I1peak != null)
             {
-                featuresForPSM.FragmentsDeltaMassI1_DA = I1idx.ExperimentalMass - I1idx.ExactMass;
+                featuresForPSM.FragmentsDeltaMassI1_DA = I1peak.ExperimentalMass - I1peak.ExactMass;
                 // The ppm is relative to the theoretical m/z. A 0.005 error at 500 gives 10 ppm.
-                featuresForPSM.FragmentsDeltaMassI1_PPM = 1000000 * (I1idx.ExperimentalMass - I1idx.ExactMass) / I1idx.ExactMass;
-                featuresForPSM.FragmentsDeltaMassI1mz_DA = I1idx.ExactMass;
+                featuresForPSM.FragmentsDeltaMassI1_PPM = 1000000 * (I1peak.ExperimentalMass - I1peak.ExactMass) / I1peak.ExactMass;
+                featuresForPSM.FragmentsDeltaMassI1mz_DA = I1peak.ExactMass;
             }
-            if (I2idx != null)
+            if (I2peak != null)
             {
-                featuresForPSM.FragmentsDeltaMassI2_DA = I2idx.ExperimentalMass - I2idx.ExactMass;
-                featuresForPSM.FragmentsDeltaMassI2_PPM = 1000000 * (I2idx.ExperimentalMass - I2idx.ExactMass) / I2idx.ExactMass;
-                featuresForPSM.FragmentsDeltaMassI2mz_DA = I2idx.ExactMass;
+                featuresForPSM.FragmentsDeltaMassI2_DA = I2peak.ExperimentalMass - I2peak.ExactMass;
+                featuresForPSM.FragmentsDeltaMassI2_PPM = 1000000 * (I2peak.ExperimentalMass - I2peak.ExactMass) / I2peak.ExactMass;
+                featuresForPSM.FragmentsDeltaMassI2mz_DA = I2peak.ExactMass;
             }
             specIList.Add(info);
 
@@ -772,110 +768,110 @@ namespace CYDARIO.Elutator
             List<double> z_ionsWIsotope = CalculateIsotopes(z_ions, 1, 1);
             List<double> z_ionsWIsotope2 = CalculateIsotopes(z_ions, 1, 2);
 
-            SortedSet<Int32> ntermPositions = new SortedSet<Int32>();
-            SortedSet<Int32> ntermPositions2 = new SortedSet<Int32>();
-            SortedSet<Int32> ctermPositions = new SortedSet<Int32>();
-            SortedSet<Int32> ctermPositions2 = new SortedSet<Int32>();
-            SortedSet<Int32> ctermPositions3 = new SortedSet<Int32>();
-            SortedSet<Int32> ctermPositions4 = new SortedSet<Int32>();
+            SortedSet<Int32> a_positions = new SortedSet<Int32>();
+            SortedSet<Int32> b_positions = new SortedSet<Int32>();
+            SortedSet<Int32> c_positions = new SortedSet<Int32>();
+            SortedSet<Int32> x_positions = new SortedSet<Int32>();
+            SortedSet<Int32> y_positions = new SortedSet<Int32>();
+            SortedSet<Int32> z_positions = new SortedSet<Int32>();
             // Each series fills its position set from the monoisotopic and first-isotope matches.
             // Second-isotope matches go into a throwaway set, so they add fragments and isotopes
             // but never positions.
-            List<MassCentroid> Amatching1 = MatchPeaks(pickedPeaks, a_ions, ms2Tolerance, ntermPositions, info, 'A', peptide.GetSubstituedSequence(), 1, 0);
-            MatchPeaks(pickedPeaks, a_ionsWIsotope, ms2Tolerance, ntermPositions, info, 'A', peptide.GetSubstituedSequence(), 1, 1);
+            List<MassCentroid> a_matching = MatchPeaks(pickedPeaks, a_ions, ms2Tolerance, a_positions, info, 'A', peptide.GetSubstituedSequence(), 1, 0);
+            MatchPeaks(pickedPeaks, a_ionsWIsotope, ms2Tolerance, a_positions, info, 'A', peptide.GetSubstituedSequence(), 1, 1);
             MatchPeaks(pickedPeaks, a_ionsWIsotope2, ms2Tolerance, new SortedSet<Int32>(), info, 'A', peptide.GetSubstituedSequence(), 1, 2);
             // Doubly charged fragments are tried only for precursors of charge 3 or more.
             if (peptideCharge > 2)
             {
                 List<double> doublya_ions = CalculateDoublyChargedIons(a_ions);
-                MatchPeaks(pickedPeaks, doublya_ions, ms2Tolerance, ntermPositions, info, 'A', peptide.GetSubstituedSequence(), 2, 0);
+                MatchPeaks(pickedPeaks, doublya_ions, ms2Tolerance, a_positions, info, 'A', peptide.GetSubstituedSequence(), 2, 0);
                 List<double> doublya_ionsWIsotope = CalculateIsotopes(doublya_ions, 2, 1);
-                MatchPeaks(pickedPeaks, doublya_ionsWIsotope, ms2Tolerance, ntermPositions, info, 'A', peptide.GetSubstituedSequence(), 2, 1);
+                MatchPeaks(pickedPeaks, doublya_ionsWIsotope, ms2Tolerance, a_positions, info, 'A', peptide.GetSubstituedSequence(), 2, 1);
                 List<double> doublya_ionsWIsotope2 = CalculateIsotopes(doublya_ions, 2, 2);
                 MatchPeaks(pickedPeaks, doublya_ionsWIsotope2, ms2Tolerance, new SortedSet<Int32>(), info, 'A', peptide.GetSubstituedSequence(), 2, 2);
             }
-            List<MassCentroid> matching1 = MatchPeaks(pickedPeaks, b_ions, ms2Tolerance, ntermPositions2, info, 'B', peptide.GetSubstituedSequence(), 1, 0);
-            MatchPeaks(pickedPeaks, b_ionsWIsotope, ms2Tolerance, ntermPositions2, info, 'B', peptide.GetSubstituedSequence(), 1, 1);
+            List<MassCentroid> b_matching = MatchPeaks(pickedPeaks, b_ions, ms2Tolerance, b_positions, info, 'B', peptide.GetSubstituedSequence(), 1, 0);
+            MatchPeaks(pickedPeaks, b_ionsWIsotope, ms2Tolerance, b_positions, info, 'B', peptide.GetSubstituedSequence(), 1, 1);
             MatchPeaks(pickedPeaks, b_ionsWIsotope2, ms2Tolerance, new SortedSet<Int32>(), info, 'B', peptide.GetSubstituedSequence(), 1, 2);
             if (peptideCharge > 2)
             {
                 List<double> doubleb_ions = CalculateDoublyChargedIons(b_ions);
-                MatchPeaks(pickedPeaks, doubleb_ions, ms2Tolerance, ntermPositions2, info, 'B', peptide.GetSubstituedSequence(), 2, 0);
+                MatchPeaks(pickedPeaks, doubleb_ions, ms2Tolerance, b_positions, info, 'B', peptide.GetSubstituedSequence(), 2, 0);
                 List<double> doubleb_ionsWIsotope = CalculateIsotopes(doubleb_ions, 2, 1);
-                MatchPeaks(pickedPeaks, doubleb_ionsWIsotope, ms2Tolerance, ntermPositions2, info, 'B', peptide.GetSubstituedSequence(), 2, 1);
+                MatchPeaks(pickedPeaks, doubleb_ionsWIsotope, ms2Tolerance, b_positions, info, 'B', peptide.GetSubstituedSequence(), 2, 1);
                 List<double> doubleb_ionsWIsotope2 = CalculateIsotopes(doubleb_ions, 2, 2);
                 MatchPeaks(pickedPeaks, doubleb_ionsWIsotope2, ms2Tolerance, new SortedSet<Int32>(), info, 'B', peptide.GetSubstituedSequence(), 2, 2);
             }
-            List<MassCentroid> t = MatchPeaks(pickedPeaks, c_ions, ms2Tolerance, ctermPositions, info, 'C', peptide.GetSubstituedSequence(), 1, 0);
-            MatchPeaks(pickedPeaks, c_ionsWIsotope, ms2Tolerance, ctermPositions, info, 'C', peptide.GetSubstituedSequence(), 1, 1);
+            List<MassCentroid> c_matching = MatchPeaks(pickedPeaks, c_ions, ms2Tolerance, c_positions, info, 'C', peptide.GetSubstituedSequence(), 1, 0);
+            MatchPeaks(pickedPeaks, c_ionsWIsotope, ms2Tolerance, c_positions, info, 'C', peptide.GetSubstituedSequence(), 1, 1);
             MatchPeaks(pickedPeaks, c_ionsWIsotope2, ms2Tolerance, new SortedSet<Int32>(), info, 'C', peptide.GetSubstituedSequence(), 1, 2);
             if (peptideCharge > 2)
             {
                 List<double> doublec_ions = CalculateDoublyChargedIons(c_ions);
-                MatchPeaks(pickedPeaks, doublec_ions, ms2Tolerance, ctermPositions, info, 'C', peptide.GetSubstituedSequence(), 2, 0);
+                MatchPeaks(pickedPeaks, doublec_ions, ms2Tolerance, c_positions, info, 'C', peptide.GetSubstituedSequence(), 2, 0);
                 List<double> doublec_ionsWIsotope = CalculateIsotopes(doublec_ions, 2, 1);
-                MatchPeaks(pickedPeaks, doublec_ionsWIsotope, ms2Tolerance, ctermPositions, info, 'C', peptide.GetSubstituedSequence(), 2, 1);
+                MatchPeaks(pickedPeaks, doublec_ionsWIsotope, ms2Tolerance, c_positions, info, 'C', peptide.GetSubstituedSequence(), 2, 1);
                 List<double> doublec_ionsWIsotope2 = CalculateIsotopes(doublec_ions, 2, 2);
                 MatchPeaks(pickedPeaks, doublec_ionsWIsotope2, ms2Tolerance, new SortedSet<Int32>(), info, 'C', peptide.GetSubstituedSequence(), 2, 2);
             }
-            List<MassCentroid> cmatching = MatchPeaks(pickedPeaks, x_ions, ms2Tolerance, ctermPositions2, info, 'X', peptide.GetSubstituedSequence(), 1, 0);
-            MatchPeaks(pickedPeaks, x_ionsWIsotope, ms2Tolerance, ctermPositions2, info, 'X', peptide.GetSubstituedSequence(), 1, 1);
+            List<MassCentroid> x_matching = MatchPeaks(pickedPeaks, x_ions, ms2Tolerance, x_positions, info, 'X', peptide.GetSubstituedSequence(), 1, 0);
+            MatchPeaks(pickedPeaks, x_ionsWIsotope, ms2Tolerance, x_positions, info, 'X', peptide.GetSubstituedSequence(), 1, 1);
             MatchPeaks(pickedPeaks, x_ionsWIsotope2, ms2Tolerance, new SortedSet<Int32>(), info, 'X', peptide.GetSubstituedSequence(), 1, 2);
             if (peptideCharge > 2)
             {
                 List<double> doublex_ions = CalculateDoublyChargedIons(x_ions);
-                MatchPeaks(pickedPeaks, doublex_ions, ms2Tolerance, ctermPositions2, info, 'X', peptide.GetSubstituedSequence(), 2, 0);
+                MatchPeaks(pickedPeaks, doublex_ions, ms2Tolerance, x_positions, info, 'X', peptide.GetSubstituedSequence(), 2, 0);
                 List<double> doublex_ionsWIsotope = CalculateIsotopes(doublex_ions, 2, 1);
-                MatchPeaks(pickedPeaks, doublex_ionsWIsotope, ms2Tolerance, ctermPositions2, info, 'X', peptide.GetSubstituedSequence(), 2, 1);
+                MatchPeaks(pickedPeaks, doublex_ionsWIsotope, ms2Tolerance, x_positions, info, 'X', peptide.GetSubstituedSequence(), 2, 1);
                 List<double> doublex_ionsWIsotope2 = CalculateIsotopes(doublex_ions, 2, 2);
                 MatchPeaks(pickedPeaks, doublex_ionsWIsotope2, ms2Tolerance, new SortedSet<Int32>(), info, 'X', peptide.GetSubstituedSequence(), 2, 2);
             }
-            List<MassCentroid> cmatching1 = MatchPeaks(pickedPeaks, y_ions, ms2Tolerance, ctermPositions3, info, 'Y', peptide.GetSubstituedSequence(), 1, 0);
-            MatchPeaks(pickedPeaks, y_ionsWIsotope, ms2Tolerance, ctermPositions3, info, 'Y', peptide.GetSubstituedSequence(), 1, 1);
+            List<MassCentroid> y_matching = MatchPeaks(pickedPeaks, y_ions, ms2Tolerance, y_positions, info, 'Y', peptide.GetSubstituedSequence(), 1, 0);
+            MatchPeaks(pickedPeaks, y_ionsWIsotope, ms2Tolerance, y_positions, info, 'Y', peptide.GetSubstituedSequence(), 1, 1);
             MatchPeaks(pickedPeaks, y_ionsWIsotope2, ms2Tolerance, new SortedSet<Int32>(), info, 'Y', peptide.GetSubstituedSequence(), 1, 2);
             if (peptideCharge > 2)
             {
                 List<double> doubley_ions = CalculateDoublyChargedIons(y_ions);
-                MatchPeaks(pickedPeaks, doubley_ions, ms2Tolerance, ctermPositions3, info, 'Y', peptide.GetSubstituedSequence(), 2, 0);
+                MatchPeaks(pickedPeaks, doubley_ions, ms2Tolerance, y_positions, info, 'Y', peptide.GetSubstituedSequence(), 2, 0);
                 List<double> doubley_ionsWIsotope = CalculateIsotopes(doubley_ions, 2, 1);
-                MatchPeaks(pickedPeaks, doubley_ionsWIsotope, ms2Tolerance, ctermPositions3, info, 'Y', peptide.GetSubstituedSequence(), 2, 1);
+                MatchPeaks(pickedPeaks, doubley_ionsWIsotope, ms2Tolerance, y_positions, info, 'Y', peptide.GetSubstituedSequence(), 2, 1);
                 List<double> doubley_ionsWIsotope2 = CalculateIsotopes(doubley_ions, 2, 2);
                 MatchPeaks(pickedPeaks, doubley_ionsWIsotope2, ms2Tolerance, new SortedSet<Int32>(), info, 'Y', peptide.GetSubstituedSequence(), 2, 2);
             }
-            List<MassCentroid> cmatching2 = MatchPeaks(pickedPeaks, z_ions, ms2Tolerance, ctermPositions4, info, 'Z', peptide.GetSubstituedSequence(), 1, 0);
-            MatchPeaks(pickedPeaks, z_ionsWIsotope, ms2Tolerance, ctermPositions4, info, 'Z', peptide.GetSubstituedSequence(), 1, 1);
+            List<MassCentroid> z_matching = MatchPeaks(pickedPeaks, z_ions, ms2Tolerance, z_positions, info, 'Z', peptide.GetSubstituedSequence(), 1, 0);
+            MatchPeaks(pickedPeaks, z_ionsWIsotope, ms2Tolerance, z_positions, info, 'Z', peptide.GetSubstituedSequence(), 1, 1);
             MatchPeaks(pickedPeaks, z_ionsWIsotope2, ms2Tolerance, new SortedSet<Int32>(), info, 'Z', peptide.GetSubstituedSequence(), 1, 2);
             if (peptideCharge > 2)
             {
                 List<double> doublez_ions = CalculateDoublyChargedIons(z_ions);
-                MatchPeaks(pickedPeaks, doublez_ions, ms2Tolerance, ctermPositions4, info, 'Z', peptide.GetSubstituedSequence(), 2, 0);
+                MatchPeaks(pickedPeaks, doublez_ions, ms2Tolerance, z_positions, info, 'Z', peptide.GetSubstituedSequence(), 2, 0);
                 List<double> doublez_ionsWIsotope = CalculateIsotopes(doublez_ions, 2, 1);
-                MatchPeaks(pickedPeaks, doublez_ionsWIsotope, ms2Tolerance, ctermPositions4, info, 'Z', peptide.GetSubstituedSequence(), 2, 1);
+                MatchPeaks(pickedPeaks, doublez_ionsWIsotope, ms2Tolerance, z_positions, info, 'Z', peptide.GetSubstituedSequence(), 2, 1);
                 List<double> doublez_ionsWIsotope2 = CalculateIsotopes(doublez_ions, 2, 2);
                 MatchPeaks(pickedPeaks, doublez_ionsWIsotope2, ms2Tolerance, new SortedSet<Int32>(), info, 'Z', peptide.GetSubstituedSequence(), 2, 2);
             }
 
             // For a sequence of one residue the ion lists are empty and the coverage values become
             // NaN, from 0/0.
-            featuresForPSM.FragmentCoverageABY = (double)(Amatching1.Count + matching1.Count + cmatching1.Count) / (a_ions.Count + b_ions.Count + y_ions.Count);
-            featuresForPSM.FragmentCoverageY = (double)cmatching1.Count / y_ions.Count;
-            featuresForPSM.FragmentCoverageCXZ = (double)(t.Count + cmatching.Count + cmatching2.Count) / (c_ions.Count + x_ions.Count + z_ions.Count);
+            featuresForPSM.FragmentCoverageABY = (double)(a_matching.Count + b_matching.Count + y_matching.Count) / (a_ions.Count + b_ions.Count + y_ions.Count);
+            featuresForPSM.FragmentCoverageY = (double)y_matching.Count / y_ions.Count;
+            featuresForPSM.FragmentCoverageCXZ = (double)(c_matching.Count + x_matching.Count + z_matching.Count) / (c_ions.Count + x_ions.Count + z_ions.Count);
             // The ion lists start after the first residue, so sequence length is passed separately
             // to map the positions.
-            featuresForPSM.SeriesABY = GetCombinedSeriesLength(new List<SortedSet<int>>() { ntermPositions, ntermPositions2 }, new List<SortedSet<int>>() { ctermPositions3 }, peptide.GetSubstituedSequence().Length);
-            featuresForPSM.SeriesY = GetSeriesLength(ctermPositions3);
-            SortedSet<Int32> ann = new SortedSet<Int32>(ntermPositions.Concat(ntermPositions2));
-            featuresForPSM.SeriesMaxUnconfirmed = this.GetMaxUnconfirmedSeriesLength(ann, ctermPositions3, peptide.GetSubstituedSequence().Length);
-            featuresForPSM.SeriesMaxWeak = this.GetMaxWeakSeriesLength(ann, ctermPositions3, peptide.GetSubstituedSequence().Length);
+            featuresForPSM.SeriesABY = GetCombinedSeriesLength(new List<SortedSet<int>>() { a_positions, b_positions }, new List<SortedSet<int>>() { y_positions }, peptide.GetSubstituedSequence().Length);
+            featuresForPSM.SeriesY = GetSeriesLength(y_positions);
+            SortedSet<Int32> ab_positions = new SortedSet<Int32>(a_positions.Concat(b_positions));
+            featuresForPSM.SeriesMaxUnconfirmed = this.GetMaxUnconfirmedSeriesLength(ab_positions, y_positions, peptide.GetSubstituedSequence().Length);
+            featuresForPSM.SeriesMaxWeak = this.GetMaxWeakSeriesLength(ab_positions, y_positions, peptide.GetSubstituedSequence().Length);
             // This is the fraction of a-ion positions that have no b ion at the same position.
-            featuresForPSM.FractionAnoB_nrA = (double)this.GetAnoB(ntermPositions, ntermPositions2) / a_ions.Count;
+            featuresForPSM.FractionAnoB_nrA = (double)this.GetAnoB(a_positions, b_positions) / a_ions.Count;
             // The binomial score uses the b and y matches out of all b and y ions, with a 0.1
             // chance per ion.
-            featuresForPSM.Binomscore = CalculateBinomScore(matching1.Count + cmatching1.Count, b_ions.Count + y_ions.Count, 0.1);
+            featuresForPSM.Binomscore = CalculateBinomScore(b_matching.Count + y_matching.Count, b_ions.Count + y_ions.Count, 0.1);
 
-            double int_ABY = Amatching1.Sum(p => p.Intensity) + matching1.Sum(p => p.Intensity) + cmatching1.Sum(p => p.Intensity);
-            double int_Y = cmatching1.Sum(p => p.Intensity);
-            double int_CXZ = t.Sum(p => p.Intensity) + cmatching.Sum(p => p.Intensity) + cmatching2.Sum(p => p.Intensity);
+            double int_ABY = a_matching.Sum(p => p.Intensity) + b_matching.Sum(p => p.Intensity) + y_matching.Sum(p => p.Intensity);
+            double int_Y = y_matching.Sum(p => p.Intensity);
+            double int_CXZ = c_matching.Sum(p => p.Intensity) + x_matching.Sum(p => p.Intensity) + z_matching.Sum(p => p.Intensity);
             // Zero matched intensity is reported as 0 instead of negative infinity.
             if (int_ABY == 0)
                 featuresForPSM.LogIntensitiesMatchedABY = 0;
@@ -1144,21 +1140,21 @@ namespace CYDARIO.Elutator
 
                         // Isotope peaks of the same type, sequence and charge gather under one
                         // FragmentPSM instead of making duplicates.
-                        var fss = info.fragments.Where(f => f.Type == fragment && f.Sequence == seq && f.ChargeState == chargeState);
-                        if (fss.Count() > 0)
+                        var sameFragments = info.fragments.Where(f => f.Type == fragment && f.Sequence == seq && f.ChargeState == chargeState);
+                        if (sameFragments.Count() > 0)
                         {
-                            fss.First().Iso.Add(iso);
+                            sameFragments.First().Iso.Add(iso);
                         }
                         else
                         {
-                            FragmentPSM psm = new FragmentPSM();
-                            psm.ChargeState = chargeState;
-                            psm.Sequence = seq;
-                            psm.PartnerSequence = opposing;
-                            psm.Type = fragment;
-                            psm.Iso = new List<Isotope>();
-                            psm.Iso.Add(iso);
-                            info.fragments.Add(psm);
+                            FragmentPSM fragmentPSM = new FragmentPSM();
+                            fragmentPSM.ChargeState = chargeState;
+                            fragmentPSM.Sequence = seq;
+                            fragmentPSM.PartnerSequence = opposing;
+                            fragmentPSM.Type = fragment;
+                            fragmentPSM.Iso = new List<Isotope>();
+                            fragmentPSM.Iso.Add(iso);
+                            info.fragments.Add(fragmentPSM);
                         }
 
                         foundPos = true;
