@@ -713,11 +713,11 @@ namespace CYDARIO.Elutator
             sb.AppendLine(vr.epercolatorSecondSearchRT);
             s_log.Debug(sb.ToString());
 
-            IEnumerable<FeaturesForPSM> feFSSS = featuresFirstSearch.Concat(featuresSecondSearch);
+            IEnumerable<FeaturesForPSM> featuresBothSearches = featuresFirstSearch.Concat(featuresSecondSearch);
 
             if (bUseSSRCalcModel)
             {
-                OutputRTFeatures(searchNodeInfo, feFSSS);
+                OutputRTFeatures(searchNodeInfo, featuresBothSearches);
             }
 
             // Targets and decoys are read once and reused for every file. In per-file mode they
@@ -737,7 +737,7 @@ namespace CYDARIO.Elutator
             }
             // Keyed by PSM id. ToDictionary throws if an id appears in both the first- and
             // second-search lists.
-            var qDict = feFSSS.ToDictionary(a => a.id, b => b.runtimeCombiScore);
+            var qDict = featuresBothSearches.ToDictionary(a => a.id, b => b.runtimeCombiScore);
 
             // Write into PSM entity
             var mainScore = searchNodeInfo.Scores.FirstOrDefault(
@@ -777,7 +777,7 @@ namespace CYDARIO.Elutator
 
             // The confidence map is shared by the target and decoy updates. Each service call
             // picks out the ids it owns.
-            var qDictConfidences = feFSSS.ToDictionary(a => a.id, b => FeaturesForPSMHelper.PDConfidence(b));
+            var qDictConfidences = featuresBothSearches.ToDictionary(a => a.id, b => FeaturesForPSMHelper.PDConfidence(b));
             ProcessingServices.PeptideValidationService.UpdateTargetPsmConfidences(
                 this.WorkflowID,
                 qDictConfidences);

@@ -17,7 +17,7 @@ namespace CYDARIO.Elutator
     {
         private List<FeaturesForPSM> psmsHighReliable;
         private List<FeaturesForPSM> psmsHighReliableRT;
-        private const double factgorHighReliableFDR = 0.1;
+        private const double factorHighReliableFDR = 0.1;
         private LinearRegress CalibrationMsAmandaScoreFirstSearch;
         private LinearRegress CalibrationMsAmandaScoreSecondSearch;
         private LinearRegress CalibrationHydroRT;
@@ -221,7 +221,7 @@ namespace CYDARIO.Elutator
             HashSet<string> psms = bForPeptides ? new HashSet<string>() : null;
             for( int i = 0 ; i < psmsRank1.Count ; i++ )
             {
-                string strSeqMod = SequenseModification2String( psmsRank1[ i ] );
+                string strSeqMod = SequenceModification2String( psmsRank1[ i ] );
                 if( !bForPeptides || !psms.Contains( strSeqMod ) )
                 {
                     if( 1 == psmsRank1[ i ].TargetDecoy )
@@ -234,9 +234,9 @@ namespace CYDARIO.Elutator
                 // The target count is floored at 1 so leading decoys give a finite FDR. Example: 3
                 // decoys over 150 targets gives 0.02, and 2 decoys before any target gives 2.0.
                 psmsRank1[ i ].runtimeFDR = (double)numDecoyCur / Math.Max( numTargetCur, 1 );
-                // The score behind this FDR is kept per PSM because IntermidiateFDR2CombiScore
+                // The score behind this FDR is kept per PSM because IntermediateFDR2CombiScore
                 // later interpolates along it.
-                psmsRank1[ i ].runtimeFDRbaseScore = sorter.GetScore( psmsRank1[ i ] ); // Save as IntermidiateFDR2CombiScore
+                psmsRank1[ i ].runtimeFDRbaseScore = sorter.GetScore( psmsRank1[ i ] ); // Save as IntermediateFDR2CombiScore
             }
 
             return psmsRank1;
@@ -477,7 +477,7 @@ namespace CYDARIO.Elutator
                 // way.
                 for( int fac = 1 ; fac <= 4 ; fac++ )
                 {
-                    fdrHighRel = fac * targetFDR * factgorHighReliableFDR;
+                    fdrHighRel = fac * targetFDR * factorHighReliableFDR;
                     int idx = CalculateReliableLastIdx( features1Sorted, fdrHighRel );
                     List<FeaturesForPSM> psmsRank1 = features1Sorted.GetRange( 0, idx + 1 );
                     // Only targets are kept, so decoys never enter any calibration.
@@ -804,10 +804,10 @@ namespace CYDARIO.Elutator
 
             string[] tfile4target = File.ReadLines( file4target ).Skip( 1 ).ToArray();
             string[] tfile4decoy = File.ReadLines( file4decoy ).Skip( 1 ).ToArray();
-            string[] tothers = tfile4target.Concat( tfile4decoy ).ToArray();
-            foreach( string t in tothers )
+            string[] allLines = tfile4target.Concat( tfile4decoy ).ToArray();
+            foreach( string line in allLines )
             {
-                string[] elements = t.Split( '\t' );
+                string[] elements = line.Split( '\t' );
                 int psmId = int.Parse( elements[ 0 ] );
                 double score = double.Parse( elements[ 1 ] );
                 if( bUseRT )
@@ -857,7 +857,7 @@ namespace CYDARIO.Elutator
         /// Finally the value becomes -10*log10(q + 1e-16). Expects the order produced by
         /// CalculateFDRforPSMsInternal.
         /// </summary>
-        private static void IntermidiateFDR2CombiScore( List<FeaturesForPSM> psmsRank1Sorted )
+        private static void IntermediateFDR2CombiScore( List<FeaturesForPSM> psmsRank1Sorted )
         {
             if( psmsRank1Sorted.Count == 0 )
                 return;
@@ -975,12 +975,12 @@ namespace CYDARIO.Elutator
             {
                 List<FeaturesForPSM> psmsRank1Sorted = null;
                 psmsRank1Sorted = funcCalcFDRNoRT( featuresFS, bForPeptidesFDR );
-                IntermidiateFDR2CombiScore( psmsRank1Sorted );
+                IntermediateFDR2CombiScore( psmsRank1Sorted );
                 {
                     if( featuresFSWithRT != null && featuresFSWithRT.Count > 0 )
                     {
                         var psmsRank1SortedWithRTExt = CalculateFDRforPSMsPScoreWithRT( featuresFSWithRT, bForPeptidesFDR );
-                        IntermidiateFDR2CombiScore( psmsRank1SortedWithRTExt );
+                        IntermediateFDR2CombiScore( psmsRank1SortedWithRTExt );
                         psmsRank1Merged.AddRange( psmsRank1SortedWithRTExt );
                         // Within the gradient, the RT-based scores replace the no-RT ones. Only
                         // PSMs eluting after the gradient limit are taken from the no-RT ranking,
@@ -993,12 +993,12 @@ namespace CYDARIO.Elutator
                 if( featuresSS != null && featuresSS.Count > 0 )
                 {
                     var psmsRank1SortedSS = funcCalcFDRNoRT( featuresSS, bForPeptidesFDR );
-                    IntermidiateFDR2CombiScore( psmsRank1SortedSS );
+                    IntermediateFDR2CombiScore( psmsRank1SortedSS );
                     {
                         if( featuresSSWithRT != null && featuresSSWithRT.Count > 0 )
                         {
                             var psmsRank1SortedWithRTExt = CalculateFDRforPSMsPScoreWithRT( featuresSSWithRT, bForPeptidesFDR );
-                            IntermidiateFDR2CombiScore( psmsRank1SortedWithRTExt );
+                            IntermediateFDR2CombiScore( psmsRank1SortedWithRTExt );
                             psmsRank1Merged.AddRange( psmsRank1SortedWithRTExt );
                             psmsRank1Merged.AddRange( psmsRank1SortedSS.Where( psm => psm.RT > gradientLimitRT ) );
                         }
@@ -1189,7 +1189,7 @@ namespace CYDARIO.Elutator
             {
                 return ToLogString_RT_SS();
             }
-            public struct ValidationResultItem0
+            public struct PsmCounts
             {
                 public int numPSMsRTPart
                 {
@@ -1202,17 +1202,17 @@ namespace CYDARIO.Elutator
                     internal set;
                 }
             }
-            public struct ValidationResultItem1
+            public struct PsmCountsByConfidence
             {
-                public ValidationResultItem0 High;
-                public ValidationResultItem0 Middle;
+                public PsmCounts High;
+                public PsmCounts Middle;
             }
-            public struct ValidationResultItem2
+            public struct PsmCountsBySearch
             {
-                public ValidationResultItem1 FirstSearch;
-                public ValidationResultItem1 SecondSearch;
+                public PsmCountsByConfidence FirstSearch;
+                public PsmCountsByConfidence SecondSearch;
             }
-            public struct ValidationResultPeptidesItem0
+            public struct PeptideCounts
             {
                 public int numPeptidesRTPart
                 {
@@ -1225,10 +1225,10 @@ namespace CYDARIO.Elutator
                     internal set;
                 }
             }
-            public struct ValidationResultPeptidesItem1
+            public struct PeptideCountsBySearch
             {
-                public ValidationResultPeptidesItem0 FirstSearch;
-                public ValidationResultPeptidesItem0 SecondSearch;
+                public PeptideCounts FirstSearch;
+                public PeptideCounts SecondSearch;
                 public int numPeptidesCombiRTPart
                 {
                     get;
@@ -1242,8 +1242,8 @@ namespace CYDARIO.Elutator
             }
             public class ValidationResultFor
             {
-                public ValidationResultItem2 psms;
-                public ValidationResultPeptidesItem1 peptides;
+                public PsmCountsBySearch psms;
+                public PeptideCountsBySearch peptides;
             }
             public string epercolatorFirstSearchRT
             {
@@ -1664,7 +1664,7 @@ namespace CYDARIO.Elutator
         /// Example: "ELVIS" with codes {"", "", "25", "", "", "", ""} gives "EIVIS_25". If the
         /// split count is not length+2, the raw sequence is returned.
         /// </summary>
-        private static string SequenseModification2String( FeaturesForPSM f )
+        private static string SequenceModification2String( FeaturesForPSM f )
         {
             string[] ss = f.Modifications.Split( '|' );
             if( ss.Count() != f.Sequence.Count() + 2)
@@ -1702,7 +1702,7 @@ namespace CYDARIO.Elutator
             int ret = 0;
             if( eligible != null )
             {
-                ret = eligible.Select( f => SequenseModification2String( f ) ).Distinct().Count();
+                ret = eligible.Select( f => SequenceModification2String( f ) ).Distinct().Count();
             }
             return ret;
         }
