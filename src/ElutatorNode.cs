@@ -543,11 +543,11 @@ namespace CYDARIO.Elutator
                     // no input spectra found in workflow output for currently selected file
                     if (StringHelper.IsNullOrEmpty(matchingFile))
                         break;
-                    var spectRead = new SpecSequentialReader(sfr, matchingFile);
+                    var spectRead = new SpecSequentialReader(sfr, matchingFile)
                     {
-                        spectRead.FirstScan = firstScan;
-                        spectRead.LastScan = lastScan;
-                    }
+                        FirstScan = firstScan,
+                        LastScan = lastScan
+                    };
                     int nExceptions = 0;
                     
                     spectRead.RunSubscriber(spec =>

@@ -973,8 +973,7 @@ namespace CYDARIO.Elutator
 
             List<FeaturesForPSM> psmsRank1Merged = new List<FeaturesForPSM>();
             {
-                List<FeaturesForPSM> psmsRank1Sorted = null;
-                psmsRank1Sorted = funcCalcFDRNoRT( featuresFS, bForPeptidesFDR );
+                List<FeaturesForPSM> psmsRank1Sorted = funcCalcFDRNoRT( featuresFS, bForPeptidesFDR );
                 IntermediateFDR2CombiScore( psmsRank1Sorted );
                 {
                     if( featuresFSWithRT != null && featuresFSWithRT.Count > 0 )
